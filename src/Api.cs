@@ -48,7 +48,7 @@ namespace MiriTec
             string data = string.Join("|", session.SessionId, session.Nonce, ts, r.StatusText, r.Reason,
                                       r.EvidenceCount, r.Evidence, r.GameRunning ? 1 : 0);
             string sig;
-            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(session.Key ?? string.Empty)))
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(session.Key)))
                 sig = string.Concat(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)).Select(b => b.ToString("x2")));
 
             string answer;

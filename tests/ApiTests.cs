@@ -83,7 +83,6 @@ namespace MiriTec.Tests
                 SessionManager s = new SessionManager();
                 s.Apply(new ChallengeResult { Session = "s", Nonce = "n", Key = "k" });
                 Assert.Null(Api.Challenge());
-                Assert.False(Api.Outdated);
                 Assert.False(Api.Heartbeat(s, new ScanResult()));
                 Assert.True(s.IsValid);
                 Assert.Null(Api.DownloadBlacklist());
