@@ -86,7 +86,7 @@ namespace MiriTec
                 if (!outdatedTold) Tell(panelLabel.Text);
             }
             else
-                panelLabel.Text = "Panel: " + (connected ? Lang.T("conectat", "connected") : Lang.T("neconectat", "not connected"));
+                panelLabel.Text = Lang.T("Panou: ", "Panel: ") + (connected ? Lang.T("conectat", "connected") : Lang.T("neconectat", "not connected"));
             outdatedTold = Api.Outdated;
         }
 
