@@ -9,7 +9,7 @@ namespace MiriTec
     /// </summary>
     sealed class SessionManager
     {
-        int _ttl = 300;
+        int _ttl = Config.SessionSeconds;
 
         public string SessionId { get; private set; }
         public string Nonce { get; private set; }
